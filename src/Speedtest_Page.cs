@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace VPN_App
+{
+    public partial class Speedtest_Page : System.Windows.Controls.Page
+    {
+        private double lasttime;
+
+        private Stopwatch st = new Stopwatch();
+
+        private double[] dataPoints = new double[5];
+
+        private WebClient client = new WebClient();
+
+        private static string tmpFile = "";
+
+        private bool inprog;
+
+        public Speedtest_Page()
+        {
+            this.InitializeComponent();
+        }
+
+        private void BackBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (MainWindow.windowFrame.CanGoBack)
+            {
+                MainWindow.windowFrame.GoBack();
+            }
+        }
+
+        private string GetFile()
+        {
+            if (tmpFile == null || tmpFile == "")
+            {
+                tmpFile = Path.GetTempFileName();
+            }
+            return tmpFile;
+        }
+
+        private void ClearFile()
+        {
+            if(tmpFile != null && tmpFile != "")
+            {
+                File.Delete(tmpFile);
+                tmpFile = "";
+            }
+        }
+        private void startDownload()
+        {   
+            if (!this.inprog)
+            {
+                this.lasttime = 0d;
+                this.inprog = true;
+                this.spdTestBtn.Content = "Testing...";
+                this.spdTestBtn.IsEnabled = false;
+                this.client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(this.client_DownloadProgressChanged);
+                this.client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(this.client_DownloadFileCompleted);
+                this.st.Start();
+                this.client.DownloadFileAsync(new Uri("http://ipv4.scaleway.testdebit.info/1G.iso"), GetFile());
+            }
+        }
+
+        private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        {
+            if (this.st.Elapsed.TotalMilliseconds - this.lasttime > 1000.0)
+            {
+                this.lasttime = this.st.Elapsed.TotalMilliseconds;
+                double num = (double)e.BytesReceived / (this.lasttime / 1000.0);
+                num = num / 1048576.0 * 8.0;
+                this.datagauge.Value = ((num > this.datagauge.ToValue) ? this.datagauge.ToValue : num);
+                this.dlSpeedText.Text = "Download Speed: " + num.ToString("F") + " MB/s";
+            }
+            if (this.st.Elapsed.Seconds > 8)
+            {
+                this.client.CancelAsync();
+            }
+        }
+
+        private void client_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
+        {
+            this.spdTestBtn.Content = "Speed Test";
+            this.spdTestBtn.IsEnabled = true;
+            this.client.Dispose();
+            this.inprog = false;
+            this.st.Reset();
+            this.ClearFile();
+        }
+
+        private void SpdTestBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            this.startDownload();
+        }
+    }
+}
