@@ -122,7 +122,7 @@ namespace VPN_App
             Properties.Settings.Default.Save();
         }
 
-        private void startConnect()
+        public void startConnect()
         {
             // After the kill switch has fired, the network is renewed and given two seconds before
             // the internet check. Both steps block the UI thread.

@@ -211,7 +211,7 @@ namespace VPN_App
             Dictionary<string, string> result;
             try
             {
-                string address = "https://vpn-api.example/api/geoip/index.php" + (on ? "?ip=" + Properties.Settings.Default.serverip : "");
+                string address = Properties.Settings.Default.api_url + "geoip/index.php" + (on ? "?ip=" + Properties.Settings.Default.serverip : "");
                 Dictionary<string, string> dictionary;
                 using (WebClient webClient = new WebClient())
                 {
@@ -250,7 +250,7 @@ namespace VPN_App
             string result;
             using (WebClient webClient = new WebClient())
             {
-                string address = "https://vpn-api.example/api/AppController/login";
+                string address = Properties.Settings.Default.api_url + "AppController/login";
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 string data = "email=" + WebUtility.UrlEncode(u) + "&user_pass=" + WebUtility.UrlEncode(p);
                 string text = webClient.UploadString(address, "POST", data);
