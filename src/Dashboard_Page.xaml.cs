@@ -41,6 +41,7 @@ namespace VPN_App
         public Dashboard_Page(bool first = false)
         {
             InitializeComponent();
+            firstView = first;
             main = MainWindow.GetInstance();
             loop = FindResource("ButtonAnim") as Storyboard;
             ConnectionStatus = 0;
@@ -234,7 +235,7 @@ namespace VPN_App
             if (ss.Contains("ERROR"))
             {
                 stopConnect();
-                ConnectionStatus = 2;
+                ConnectionStatus = 3;
                 ((MainWindow)Window.GetWindow(this)).showmsg("Error!", "An error has occurred and the connection closed.");
             }
             else if (ss.Contains("CONNECTED,SUCCESS"))
@@ -255,7 +256,7 @@ namespace VPN_App
             else if (ss.ToLower().Contains("tun"))
             {
                 stopConnect();
-                ConnectionStatus = 2;
+                ConnectionStatus = 3;
                 ((MainWindow)Window.GetWindow(this)).showmsg("Error", "TUN driver missing! Press OK and please wait a minute while it installs");
                 DriverCheck.InstallTUN();
             }

@@ -84,9 +84,9 @@ namespace VPN_App
         {
             string trimmed_dns1 = dns1.Text;
             string trimmed_dns2 = dns2.Text;
-            // Both boxes must be non-empty. Otherwise neither value is stored and the saved pair
-            // stays as it was.
-            if (trimmed_dns1 != "" && trimmed_dns2 != "")
+            // Both boxes must hold an IPv4 address. Otherwise neither value is stored and the saved
+            // pair stays as it was.
+            if (ValidateIPv4(trimmed_dns1) && ValidateIPv4(trimmed_dns2))
             {
                 Properties.Settings.Default.dns1 = trimmed_dns1;
                 Properties.Settings.Default.dns2 = trimmed_dns2;
