@@ -162,7 +162,7 @@ namespace VPN_App
 
                 if (netkill)
                 {
-                    ((MainWindow)Window.GetWindow(this)).showmsg("Error", "VPN Network leak or disconnected. Kill switch is on and you are protected! Press the connect button to restart connection...");
+                    main.showmsg("Error", "VPN Network leak or disconnected. Kill switch is on and you are protected! Press the connect button to restart connection...");
                 }
                 timeStart(false);
                 vpnstate = false;
@@ -236,7 +236,7 @@ namespace VPN_App
             {
                 stopConnect();
                 ConnectionStatus = 3;
-                ((MainWindow)Window.GetWindow(this)).showmsg("Error!", "An error has occurred and the connection closed.");
+                main.showmsg("Error!", "An error has occurred and the connection closed.");
             }
             else if (ss.Contains("CONNECTED,SUCCESS"))
             {
@@ -257,7 +257,7 @@ namespace VPN_App
             {
                 stopConnect();
                 ConnectionStatus = 3;
-                ((MainWindow)Window.GetWindow(this)).showmsg("Error", "TUN driver missing! Press OK and please wait a minute while it installs");
+                main.showmsg("Error", "TUN driver missing! Press OK and please wait a minute while it installs");
                 DriverCheck.InstallTUN();
             }
             else if (ss.ToLower().Contains("bytecount"))
@@ -311,6 +311,7 @@ namespace VPN_App
                                 netint = ni.Name;
                                 tapadapter = ni;
                                 Console.WriteLine("Network interface: " + ni.Name + " - " + ip.Address.ToString() + " OpStat: " + ni.OperationalStatus.ToString());
+                                NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(AddressChangedCallback);
                                 NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
                                 break;
                             }
@@ -359,6 +360,7 @@ namespace VPN_App
                 ps.StartInfo.FileName = "cmd.exe";
                 ps.StartInfo.Verb = "runas";
                 ps.Start();
+                ps.Close();
                 Dispatcher.BeginInvoke(new Action(stopConnect));
             }
         }

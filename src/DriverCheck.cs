@@ -37,7 +37,9 @@ namespace VPN_App
             // Console Response Messages
             string stdError = process.StandardOutput.ReadToEnd();
             string errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
             var x = process.ExitCode;
+            process.Close();
 
             // Any text on standard error counts as a failure, whatever the exit code.
             if (errors.Length > 0)
@@ -85,6 +87,7 @@ namespace VPN_App
                 // Console Response Messages
                 string stdError = process.StandardOutput.ReadToEnd();
                 string errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
                 var x = process.ExitCode;
 
                 // A failed create installs the bundled wintun.msi quietly and then retries the
@@ -100,6 +103,7 @@ namespace VPN_App
                     InstallerProcess.StartInfo = startInfo;
                     InstallerProcess.Start();
                     InstallerProcess.WaitForExit();
+                    InstallerProcess.Close();
 
                     Console.WriteLine(errors);
                     // tries starts at 1, so only the first failure gets a retry.

@@ -324,7 +324,7 @@ namespace VPN_App
                 {
                     Task dat = Task.Run(() =>
                     {
-                        DoPing(x, x["IP"]);
+                        return DoPing(x, x["IP"]);
                     });
                     tasks.Add(dat);
                 }
@@ -332,7 +332,12 @@ namespace VPN_App
 
             }
             Thread.Sleep(2000);
-            Task.WaitAll(tasks.ToArray());
+            // A server that cannot be pinged keeps no ping and is sorted as 500.
+            try
+            {
+                Task.WaitAll(tasks.ToArray());
+            }
+            catch (AggregateException) { }
             Console.WriteLine(" Ordeirng now ");
             dd = dd.ToArray().OrderBy(dict =>
             {
@@ -345,10 +350,13 @@ namespace VPN_App
 
         }
 
-        public static async void DoPing(Dictionary<string, string> id, string ip)
+        public static async Task DoPing(Dictionary<string, string> id, string ip)
         {
-            Ping ping = new Ping();
-            PingReply data = await ping.SendPingAsync(ip);
+            PingReply data;
+            using (Ping ping = new Ping())
+            {
+                data = await ping.SendPingAsync(ip);
+            }
             int index = dd.ToList().IndexOf(id);
             Console.WriteLine("Pinging - " + index.ToString());
             string res = data.RoundtripTime.ToString();

@@ -25,6 +25,8 @@ namespace VPN_App
         public Speedtest_Page()
         {
             this.InitializeComponent();
+            this.client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(this.client_DownloadProgressChanged);
+            this.client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(this.client_DownloadFileCompleted);
         }
 
         private void BackBtn_Click(object sender, RoutedEventArgs e)
@@ -60,8 +62,6 @@ namespace VPN_App
                 this.inprog = true;
                 this.spdTestBtn.Content = "Testing...";
                 this.spdTestBtn.IsEnabled = false;
-                this.client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(this.client_DownloadProgressChanged);
-                this.client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(this.client_DownloadFileCompleted);
                 this.st.Start();
                 this.client.DownloadFileAsync(new Uri("http://ipv4.scaleway.testdebit.info/1G.iso"), GetFile());
             }
@@ -91,6 +91,9 @@ namespace VPN_App
             this.inprog = false;
             this.st.Reset();
             this.ClearFile();
+            // A cancelled download is the normal end of the test; any other error is shown.
+            if (!e.Cancelled && e.Error != null)
+                MainWindow.GetInstance().showmsg("Error", "Speed test failed: " + e.Error.Message);
         }
 
         private void SpdTestBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)

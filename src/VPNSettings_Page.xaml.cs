@@ -82,8 +82,8 @@ namespace VPN_App
 
         private void SaveBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            string trimmed_dns1 = dns1.Text;
-            string trimmed_dns2 = dns2.Text;
+            string trimmed_dns1 = dns1.Text.Trim();
+            string trimmed_dns2 = dns2.Text.Trim();
             // Both boxes must hold an IPv4 address. Otherwise neither value is stored and the saved
             // pair stays as it was.
             if (ValidateIPv4(trimmed_dns1) && ValidateIPv4(trimmed_dns2))

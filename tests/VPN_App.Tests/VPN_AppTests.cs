@@ -136,10 +136,14 @@ namespace VPN_App.Tests
         {
             JObject data = StartApi();
             Assert.Equal("success", SignIn(data));
+            // A server whose name does not resolve cannot be pinged and keeps no ping.
+            Dictionary<string, string> unknown = OVPNConnection.GetServerList()[0];
+            unknown["IP"] = "unknown-server.invalid";
 
             Dictionary<string, string>[] sorted = await OVPNConnection.SortByPingAsync();
 
-            List<int> pings = sorted.Select(s => int.Parse(s["ping"])).ToList();
+            Assert.False(unknown.ContainsKey("ping"));
+            List<int> pings = sorted.Select(s => s == unknown ? 500 : int.Parse(s["ping"])).ToList();
             Assert.Equal(data["servers"].Count(), pings.Count);
             Assert.Equal(pings.OrderBy(p => p), pings);
         }
