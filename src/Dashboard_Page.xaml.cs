@@ -369,7 +369,7 @@ namespace VPN_App
         {
             if (con == null)
                 return;
-            var log = con.ViewLogAsync();
+            var log = con.ViewLog();
             LogTxtBox.Text = log;
             LogTxtBox.ScrollToEnd();
         }

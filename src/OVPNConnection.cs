@@ -19,11 +19,11 @@ namespace VPN_App
     {
         private Thread statThread;
 
-        private Manager mng;
+        private Manager manager;
 
         public StringBuilder cmdOutput = new StringBuilder();
 
-        public string lstat;
+        public string lastState;
 
 
 
@@ -31,23 +31,23 @@ namespace VPN_App
 
         private readonly System.Net.IPAddress _unicastIpAddress;
 
-        private Process op;
+        private Process openVpnProcess;
 
         private Dashboard_Page caller;
 
         // Here we store the deserialized data from server list
-        private static Dictionary<string, string>[] dd;
+        private static Dictionary<string, string>[] servers;
 
-        public OVPNConnection(Dashboard_Page t)
+        public OVPNConnection(Dashboard_Page caller)
         {
-            this.caller = t;
+            this.caller = caller;
             this._gatewayIpAddress = IPAddress.Parse("10.8.0.1");
             this._unicastIpAddress = IPAddress.Parse("10.8.0.0");
         }
 
-        public static void SetFile(string x)
+        public static void SetFile(string config)
         {
-            Configs.setFile(x);
+            Configs.setFile(config);
         }
 
         public bool IsNetworkAvailable()
@@ -96,7 +96,7 @@ namespace VPN_App
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 this.caller.updatebc(s);
-            }), new object[0]);
+            }));
         }
 
         public void setstate(string s)
@@ -104,13 +104,13 @@ namespace VPN_App
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 this.caller.updateStatus(s);
-            }), new object[0]);
-            this.lstat = s;
+            }));
+            this.lastState = s;
         }
 
         public async void Connect()
         {
-            if (this.op != null)
+            if (this.openVpnProcess != null)
             {
                 this.Close();
             }
@@ -122,28 +122,27 @@ namespace VPN_App
             {
                 OVPNConnection.KillBeforeStarting();
             });
-            this.op = new Process();
-            this.op.StartInfo.CreateNoWindow = true;
-            this.op.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            this.op.EnableRaisingEvents = true;
+            this.openVpnProcess = new Process();
+            this.openVpnProcess.StartInfo.CreateNoWindow = true;
+            this.openVpnProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            this.openVpnProcess.EnableRaisingEvents = true;
 
             // IMPORTANT - Requires administrative privileges to start OpenVPN with PsExec
-            this.op.StartInfo.Arguments = "/accepteula -d -s \"" + Directory.GetCurrentDirectory() + "\\Resources\\openvpn.exe\" --config \"" + Configs.tempPath + "\" --auth-user-pass \"" + Configs.authFile + "\"  --log \"" + Configs.logFile + "\" --service WhiteLabelVPNEvent 0 ";
-            Console.WriteLine("Arg: " + this.op.StartInfo.Arguments);
-            this.op.StartInfo.FileName = Directory.GetCurrentDirectory() + "\\Resources\\PsExec.exe";
-            this.op.StartInfo.Verb = "runas";
-            this.op.StartInfo.UseShellExecute = false;
-            this.op.StartInfo.RedirectStandardOutput = true;
-            this.op.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory() + "\\Resources\\";
-            this.op.OutputDataReceived += new DataReceivedEventHandler(this.Op_OutputDataReceived);
-            this.op.Start();
-            this.op.BeginOutputReadLine();
-            ThreadStart threadStart = new ThreadStart(this.Status);
-            this.statThread = new Thread(threadStart);
+            this.openVpnProcess.StartInfo.Arguments = "/accepteula -d -s \"" + Directory.GetCurrentDirectory() + "\\Resources\\openvpn.exe\" --config \"" + Configs.tempPath + "\" --auth-user-pass \"" + Configs.authFile + "\"  --log \"" + Configs.logFile + "\" --service WhiteLabelVPNEvent 0 ";
+            Console.WriteLine("Arg: " + this.openVpnProcess.StartInfo.Arguments);
+            this.openVpnProcess.StartInfo.FileName = Directory.GetCurrentDirectory() + "\\Resources\\PsExec.exe";
+            this.openVpnProcess.StartInfo.Verb = "runas";
+            this.openVpnProcess.StartInfo.UseShellExecute = false;
+            this.openVpnProcess.StartInfo.RedirectStandardOutput = true;
+            this.openVpnProcess.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory() + "\\Resources\\";
+            this.openVpnProcess.OutputDataReceived += new DataReceivedEventHandler(this.OpenVpnProcess_OutputDataReceived);
+            this.openVpnProcess.Start();
+            this.openVpnProcess.BeginOutputReadLine();
+            this.statThread = new Thread(this.Status);
             this.statThread.Start();
         }
 
-        private void Op_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        private void OpenVpnProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             Console.WriteLine("Data" + e.Data);
             if (e.Data != null)
@@ -164,22 +163,22 @@ namespace VPN_App
                 {
                     return;
                 }
-                if (mng == null || this.mng.IsDisposed())
+                if (manager == null || this.manager.IsDisposed())
                 {
-                    this.mng = new Manager("127.0.0.1", 8888, null, null, null, "C:\\Program Files\\OpenVPN\\bin\\openvpn.exe", this);
+                    this.manager = new Manager("127.0.0.1", 8888, null, null, null, "C:\\Program Files\\OpenVPN\\bin\\openvpn.exe", this);
                 }
 
-                this.mng.GetState();
+                this.manager.GetState();
 
-                this.mng.ByteCount();
+                this.manager.ByteCount();
             }
             catch (Exception ex)
             {
-                if (this.mng != null)
+                if (this.manager != null)
                 {
-                    if (!this.mng.IsDisposed())
+                    if (!this.manager.IsDisposed())
                     {
-                        this.mng.Dispose();
+                        this.manager.Dispose();
                     }
                 }
                 Console.WriteLine("Mng error" + ex.Message + " \n " + ex.StackTrace);
@@ -191,14 +190,14 @@ namespace VPN_App
             try
             {
                 this.statThread.Abort();
-                if (this.mng != null)
+                if (this.manager != null)
                 {
-                    this.mng.Dispose();
+                    this.manager.Dispose();
                 }
                 Thread.Sleep(500);
                 OVPNConnection.KillBeforeStarting();
-                this.op.Kill();
-                this.op = null;
+                this.openVpnProcess.Kill();
+                this.openVpnProcess = null;
             }
             catch (Exception ex)
             {
@@ -208,68 +207,61 @@ namespace VPN_App
 
         public static Dictionary<string, string> GetIPDetails(bool on = false)
         {
-            Dictionary<string, string> result;
             try
             {
                 string address = Properties.Settings.Default.api_url + "geoip/index.php" + (on ? "?ip=" + Properties.Settings.Default.serverip : "");
-                Dictionary<string, string> dictionary;
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-                    dictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(webClient.DownloadString(address));
-                    webClient.Dispose();
+                    return JsonConvert.DeserializeObject<Dictionary<string, string>>(webClient.DownloadString(address));
                 }
-                result = dictionary;
             }
             catch (Exception)
             {
-                result = null;
+                return null;
             }
-            return result;
         }
 
-        public string ViewLogAsync()
+        public string ViewLog()
         {
             if (!File.Exists(Configs.logFile))
             {
                 return "";
             }
-            string result;
             using (FileStream fileStream = new FileStream(Configs.logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (StreamReader streamReader = new StreamReader(fileStream, Encoding.Default))
                 {
-                    result = streamReader.ReadToEnd();
+                    return streamReader.ReadToEnd();
                 }
             }
-            return result;
         }
 
-        public static string ValidateLogin(string u, string p)
+        public static string ValidateLogin(string email, string password)
         {
             string result;
             using (WebClient webClient = new WebClient())
             {
                 string address = Properties.Settings.Default.api_url + "AppController/login";
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                string data = "email=" + WebUtility.UrlEncode(u) + "&user_pass=" + WebUtility.UrlEncode(p);
+                string data = "email=" + WebUtility.UrlEncode(email) + "&user_pass=" + WebUtility.UrlEncode(password);
                 string text = webClient.UploadString(address, "POST", data);
                 JObject jobject = JObject.Parse(text);
                 if ((string)jobject["success"] == "True")
                 {
-                    Properties.Settings.Default.panel_user = u;
-                    Properties.Settings.Default.panel_pass = p;
-                    Properties.Settings.Default.serv_user = u;
-                    Properties.Settings.Default.serv_pass = p;
+                    Properties.Settings.Default.panel_user = email;
+                    Properties.Settings.Default.panel_pass = password;
+                    Properties.Settings.Default.serv_user = email;
+                    Properties.Settings.Default.serv_pass = password;
 
                     Program.userinfo = jobject["users_expiry_date"].ToObject<Dictionary<string, string>>();
-                    dd = jobject["server"].ToObject<Dictionary<string, string>[]>();
+                    servers = jobject["server"].ToObject<Dictionary<string, string>[]>();
                     if (Properties.Settings.Default.selectedserver != "")
                     {
-                        Program.selectedServer = dd.FirstOrDefault(x => x["IP"] == Properties.Settings.Default.selectedserver);
+                        Program.selectedServer = servers.FirstOrDefault(x => x["IP"] == Properties.Settings.Default.selectedserver);
                     }
 
-                    Configs.setAuth(u, p);
+                    Configs.setAuth(email, password);
                     result = "success";
                 }
                 else
@@ -299,8 +291,7 @@ namespace VPN_App
                     {
                         return false;
                     }
-                    bool result = true;
-                    return result;
+                    return true;
                 }
             }
             catch (Exception)
@@ -311,22 +302,21 @@ namespace VPN_App
 
         public static Dictionary<string, string>[] GetServerList()
         {
-            return dd;
+            return servers;
         }
 
         public static async Task<Dictionary<string, string>[]> SortByPingAsync()
         {
 
             List<Task> tasks = new List<Task> { };
-            foreach (Dictionary<string, string> x in dd)
+            foreach (Dictionary<string, string> x in servers)
             {
                 try
                 {
-                    Task dat = Task.Run(() =>
+                    tasks.Add(Task.Run(() =>
                     {
                         return DoPing(x, x["IP"]);
-                    });
-                    tasks.Add(dat);
+                    }));
                 }
                 catch { }
 
@@ -339,29 +329,29 @@ namespace VPN_App
             }
             catch (AggregateException) { }
             Console.WriteLine(" Ordeirng now ");
-            dd = dd.ToArray().OrderBy(dict =>
+            servers = servers.OrderBy(dict =>
             {
                 string value;
                 return dict.TryGetValue("ping", out value) ? int.Parse(value) : 500;
             }).ToArray();
-            return dd;
+            return servers;
 
 
 
         }
 
-        public static async Task DoPing(Dictionary<string, string> id, string ip)
+        public static async Task DoPing(Dictionary<string, string> server, string ip)
         {
-            PingReply data;
+            PingReply reply;
             using (Ping ping = new Ping())
             {
-                data = await ping.SendPingAsync(ip);
+                reply = await ping.SendPingAsync(ip);
             }
-            int index = dd.ToList().IndexOf(id);
+            int index = servers.ToList().IndexOf(server);
             Console.WriteLine("Pinging - " + index.ToString());
-            string res = data.RoundtripTime.ToString();
+            string res = reply.RoundtripTime.ToString();
             res = (res == "0") ? ("500") : res;
-            dd[index]["ping"] = res;
+            servers[index]["ping"] = res;
 
         }
     }
