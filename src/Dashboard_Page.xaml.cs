@@ -23,9 +23,9 @@ namespace VPN_App
     {
         private DispatcherTimer Clock = new DispatcherTimer();
         static Dashboard_Page instance;
-        DateTime d;
+        DateTime elapsed;
         public bool vpnstate = false;
-        int sttcntr;
+        int successCount;
         private int odl = 0, oup;
         private OVPNConnection con = null;
         string netint = "";
@@ -94,9 +94,9 @@ namespace VPN_App
         /// The lookup runs off the UI thread. IPTB is set back on the UI context after the await,
         /// and a null result leaves the old IP shown.
         /// </summary>
-        private async void UpdateIP(bool or = false)
+        private async void UpdateIP(bool on = false)
         {
-            var ipinfo = await Task.Run(() => OVPNConnection.GetIPDetails(or));
+            var ipinfo = await Task.Run(() => OVPNConnection.GetIPDetails(on));
             if (ipinfo != null)
             {
                 IPTB.Text = ipinfo["query"];
@@ -166,7 +166,7 @@ namespace VPN_App
                 }
                 timeStart(false);
                 vpnstate = false;
-                sttcntr = 0;
+                successCount = 0;
                 odl = oup = 0;
                 con.Close();
                 con = null;
@@ -188,7 +188,7 @@ namespace VPN_App
         /// so "&gt;bytecount:1024,2048" shows 1KB received and 2KB sent. updateStatus calls this
         /// only for such text, but the chosen line must be at least 11 characters long.
         /// </summary>
-        public void updatebc(string s)
+        public void updateByteCount(string s)
         {
             s = s.ToLower();
             string rs = "";
@@ -203,12 +203,12 @@ namespace VPN_App
             }
 
             string[] parseinfo = rs.Substring(11).Split(',');
-            long ld = long.Parse(parseinfo[0]);
-            long lu = long.Parse(parseinfo[1]);
+            long download = long.Parse(parseinfo[0]);
+            long upload = long.Parse(parseinfo[1]);
 
 
-            dltxt.Text = BTS(ld);
-            uptxt.Text = BTS(lu);
+            dltxt.Text = BytesToString(download);
+            uptxt.Text = BytesToString(upload);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace VPN_App
         /// "1.5KB", and 1048576 gives "1MB". Zero is handled first because Log(0) is negative
         /// infinity. Negative values keep their sign.
         /// </summary>
-        private static string BTS(long byteCount)
+        private static string BytesToString(long byteCount)
         {
             string[] suf = { "B", "KB", "MB", "GB", "TB", "PB", "EB" }; //Longs run out around EB
             if (byteCount == 0)
@@ -231,51 +231,49 @@ namespace VPN_App
         public void updateStatus(string s)
         {
             Console.WriteLine("Stat: " + s);
-            string ss = s;
-            if (ss.Contains("ERROR"))
+            if (s.Contains("ERROR"))
             {
                 stopConnect();
                 ConnectionStatus = 3;
                 main.showmsg("Error!", "An error has occurred and the connection closed.");
             }
-            else if (ss.Contains("CONNECTED,SUCCESS"))
+            else if (s.Contains("CONNECTED,SUCCESS"))
             {
-                sttcntr++;
+                successCount++;
                 // The IP is looked up on the first success report and every tenth after it (1, 10,
                 // 20...), so repeated status lines don't each trigger a request.
-                if (sttcntr % 10 == 0 || sttcntr == 1)
+                if (successCount % 10 == 0 || successCount == 1)
                     UpdateIP(true);
                 main.conmenu.Header = "Disconnect";
                 main.statLbl.Header = "Status - Connected";
                 main.nicon.ToolTipText = "NortaNia - Connected";
                 ConnectionStatus = 2;
-                ConnectionStatus = 2;
                 contxt.Text = "Disconnect";
                 ConStat.Text = "Connected";
             }
-            else if (ss.ToLower().Contains("tun"))
+            else if (s.ToLower().Contains("tun"))
             {
                 stopConnect();
                 ConnectionStatus = 3;
                 main.showmsg("Error", "TUN driver missing! Press OK and please wait a minute while it installs");
                 DriverCheck.InstallTUN();
             }
-            else if (ss.ToLower().Contains("bytecount"))
+            else if (s.ToLower().Contains("bytecount"))
             {
-                updatebc(ss);
+                updateByteCount(s);
             }
         }
 
         /// <summary>
         /// Starting only resets the time when the timer is stopped, so a repeated start keeps the
-        /// elapsed time. d begins at midnight of year one, so its time fields give elapsed time,
+        /// elapsed time. elapsed begins at midnight of year one, so its time fields give elapsed time,
         /// wrapping to 00 after 24 hours.
         /// </summary>
         private void timeStart(bool t)
         {
             if (t && !Clock.IsEnabled)
             {
-                d = new DateTime();
+                elapsed = new DateTime();
                 Clock.Start();
             }
             else if (!t)
@@ -292,10 +290,8 @@ namespace VPN_App
         /// </summary>
         public void killswitch()
         {
-            var interfaces = NetworkInterface.GetAllNetworkInterfaces();
             if (netid == "" || netint == "")
             {
-                int cntr = 0;
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (ni.Description.ToUpper().Contains("TUN"))
@@ -317,7 +313,6 @@ namespace VPN_App
                             }
                         }
                     }
-                    cntr++;
                 }
             }
             else if (NetworkInterface.GetAllNetworkInterfaces().Count(x => x.Id == netid) != 0)
@@ -382,13 +377,13 @@ namespace VPN_App
         {
             if (Properties.Settings.Default.killswitch)
                 killswitch();
-            d = d.AddSeconds(1);
-            timeCon.Text = (d.Hour < 10 ? $"0{d.Hour}" : d.Hour.ToString()) + " : " + (d.Minute < 10 ? $"0{d.Minute}" : d.Minute.ToString()) + " : " + (d.Second < 10 ? $"0{d.Second}" : d.Second.ToString());
+            elapsed = elapsed.AddSeconds(1);
+            timeCon.Text = (elapsed.Hour < 10 ? $"0{elapsed.Hour}" : elapsed.Hour.ToString()) + " : " + (elapsed.Minute < 10 ? $"0{elapsed.Minute}" : elapsed.Minute.ToString()) + " : " + (elapsed.Second < 10 ? $"0{elapsed.Second}" : elapsed.Second.ToString());
             if (netkill)
             {
                 stopConnect();
             }
-            if (d.Second % 5 == 0)
+            if (elapsed.Second % 5 == 0)
             {
                 Action del = () => UpdateLog();
                 Application.Current.Dispatcher.BeginInvoke(del);

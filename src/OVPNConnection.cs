@@ -95,7 +95,7 @@ namespace VPN_App
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                this.caller.updatebc(s);
+                this.caller.updateByteCount(s);
             }));
         }
 
