@@ -73,7 +73,6 @@ namespace VPN_App
                 (Window.GetWindow(this) as MainWindow).showmsg("Error", "No servers found.");
                 return;
             }
-            Dictionary<string, string> default_server = new Dictionary<string, string>();
 
 
             if(search != null){             
@@ -113,7 +112,7 @@ namespace VPN_App
                 if (Properties.Settings.Default.favorites.Contains(dict["IP"]) )
                 {
                     FavServerListItemCtrl.Items.Add(sic);
-                    sic.AddToFavorite();
+                    sic.ToggleFavorite();
                 }
                 else
                 { 
@@ -126,13 +125,13 @@ namespace VPN_App
             }
             // The default is the last entry of the filtered array. It is used only when nothing
             // has been chosen yet, and it is saved without navigating back.
-            default_server = arr.Last();
+            Dictionary<string, string> defaultServer = arr.Last();
             
                
             if (Program.selectedServer == null)
             {
-                Program.selectedServer = default_server;
-                selectServer(default_server, false );
+                Program.selectedServer = defaultServer;
+                selectServer(defaultServer, false );
             }
         }
 
@@ -144,7 +143,7 @@ namespace VPN_App
 
             string ip = ((Dictionary<string, string>)sic.Tag)["IP"];
 
-            if (sic.isPremium)
+            if (sic.isFavorite)
             {
                     
                 Properties.Settings.Default.favorites.Remove(ip);
@@ -165,7 +164,7 @@ namespace VPN_App
             }
             else
             {
-                Properties.Settings.Default.favorites.Add(((Dictionary<string, string>)sic.Tag)["IP"]);
+                Properties.Settings.Default.favorites.Add(ip);
 
                 foreach (ServerItems_UserControl x in ServerListItemCtrl.Items)
                 {
@@ -179,7 +178,7 @@ namespace VPN_App
                 }
             }
 
-            sic.AddToFavorite();
+            sic.ToggleFavorite();
             Properties.Settings.Default.Save();
             // Handling the preview press stops the bubbling MouseDown, so toggling a favourite
             // does not also select the server and navigate back.
@@ -276,13 +275,13 @@ namespace VPN_App
             Properties.Settings.Default.favorites.Clear();
             Properties.Settings.Default.Save();
 
-            Action populatePings = (() =>
+            Action repopulate = (() =>
             {
                 populateServers();
             });
             
 
-            Application.Current.Dispatcher.BeginInvoke(populatePings, DispatcherPriority.Normal);
+            Application.Current.Dispatcher.BeginInvoke(repopulate, DispatcherPriority.Normal);
 
         
         }
@@ -302,7 +301,6 @@ namespace VPN_App
 
             text = (text == "") ? null : text.ToLower().Trim();
             Task.Run(() => DelayedCheckAsync(latestTimeOfTyping,text));
-            s_lastTimeOfTyping = latestTimeOfTyping;
             
         }
 

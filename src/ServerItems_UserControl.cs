@@ -15,7 +15,7 @@ namespace VPN_App
         private bool isSelected;
 
         // Whether the item is marked as favorite
-        public bool isPremium = false;
+        public bool isFavorite = false;
 
         // IP address of the server this item represents
         public string IP;
@@ -45,11 +45,11 @@ namespace VPN_App
             IP = ((Dictionary<string,string>)this.Tag)["IP"];
         }
 
-        public void AddToFavorite()
+        public void ToggleFavorite()
         {
-            this.isPremium = !this.isPremium;
+            this.isFavorite = !this.isFavorite;
 
-            if (this.isPremium)
+            if (this.isFavorite)
             {
                 this.premium.Foreground = Brushes.Goldenrod;
             }
