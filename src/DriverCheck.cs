@@ -35,10 +35,9 @@ namespace VPN_App
             process.Start();
 
             // Console Response Messages
-            string stdError = process.StandardOutput.ReadToEnd();
+            string output = process.StandardOutput.ReadToEnd();
             string errors = process.StandardError.ReadToEnd();
             process.WaitForExit();
-            var x = process.ExitCode;
             process.Close();
 
             // Any text on standard error counts as a failure, whatever the exit code.
@@ -49,11 +48,11 @@ namespace VPN_App
             }
             else
             {
-                Console.WriteLine(stdError);
+                Console.WriteLine(output);
 
                 // This name must match the --name passed to tapctl create in InstallTUN, or the
                 // adapter is created again on every check.
-                if (stdError.Contains("WhiteLabelVPNTun"))
+                if (output.Contains("WhiteLabelVPNTun"))
                 {
                     Console.WriteLine("Driver found");
                 }
@@ -85,10 +84,9 @@ namespace VPN_App
                 process.Start();
 
                 // Console Response Messages
-                string stdError = process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
                 string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                var x = process.ExitCode;
 
                 // A failed create installs the bundled wintun.msi quietly and then retries the
                 // create once. A second failure throws with that attempt's error text.
@@ -117,7 +115,7 @@ namespace VPN_App
                     }
                 }
 
-                Console.WriteLine(stdError);
+                Console.WriteLine(output);
                 return;
             }
             catch (Exception ex)
