@@ -12,7 +12,7 @@ namespace VPN_App
     {
         private double lasttime;
 
-        private Stopwatch st = new Stopwatch();
+        private Stopwatch stopwatch = new Stopwatch();
 
         private double[] dataPoints = new double[5];
 
@@ -62,22 +62,22 @@ namespace VPN_App
                 this.inprog = true;
                 this.spdTestBtn.Content = "Testing...";
                 this.spdTestBtn.IsEnabled = false;
-                this.st.Start();
+                this.stopwatch.Start();
                 this.client.DownloadFileAsync(new Uri("http://ipv4.scaleway.testdebit.info/1G.iso"), GetFile());
             }
         }
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            if (this.st.Elapsed.TotalMilliseconds - this.lasttime > 1000.0)
+            if (this.stopwatch.Elapsed.TotalMilliseconds - this.lasttime > 1000.0)
             {
-                this.lasttime = this.st.Elapsed.TotalMilliseconds;
-                double num = (double)e.BytesReceived / (this.lasttime / 1000.0);
-                num = num / 1048576.0 * 8.0;
-                this.datagauge.Value = ((num > this.datagauge.ToValue) ? this.datagauge.ToValue : num);
-                this.dlSpeedText.Text = "Download Speed: " + num.ToString("F") + " MB/s";
+                this.lasttime = this.stopwatch.Elapsed.TotalMilliseconds;
+                double speed = e.BytesReceived / (this.lasttime / 1000.0);
+                speed = speed / 1048576.0 * 8.0;
+                this.datagauge.Value = ((speed > this.datagauge.ToValue) ? this.datagauge.ToValue : speed);
+                this.dlSpeedText.Text = "Download Speed: " + speed.ToString("F") + " MB/s";
             }
-            if (this.st.Elapsed.Seconds > 8)
+            if (this.stopwatch.Elapsed.Seconds > 8)
             {
                 this.client.CancelAsync();
             }
@@ -89,7 +89,7 @@ namespace VPN_App
             this.spdTestBtn.IsEnabled = true;
             this.client.Dispose();
             this.inprog = false;
-            this.st.Reset();
+            this.stopwatch.Reset();
             this.ClearFile();
             // A cancelled download is the normal end of the test; any other error is shown.
             if (!e.Cancelled && e.Error != null)
