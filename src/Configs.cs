@@ -10,7 +10,7 @@ namespace VPN_App
         public static string authFile;
         public static string logFile;
 
-        public static void setFile(string x)
+        public static void setFile(string config)
         {
             if (Configs.tempPath == null || Configs.tempPath == "")
             {
@@ -23,19 +23,19 @@ namespace VPN_App
                 Configs.logFile = tempFileName;
                 Console.WriteLine(" Logfile: " + tempFileName);
             }
-            x = "management 127.0.0.1 8888 \r\nwindows-driver wintun\r\n" + x;
+            config = "management 127.0.0.1 8888 \r\nwindows-driver wintun\r\n" + config;
             if (Properties.Settings.Default.blockAds)
             {
-                x += "\r\ndhcp-option DNS 94.140.14.14";
-                x += "\r\ndhcp-option DNS 94.140.15.15";
+                config += "\r\ndhcp-option DNS 94.140.14.14";
+                config += "\r\ndhcp-option DNS 94.140.15.15";
             }
             else if (Properties.Settings.Default.dns1 != "" && Properties.Settings.Default.dns2 != "")
             {
-                x = x + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns1;
-                x = x + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns2;
+                config = config + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns1;
+                config = config + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns2;
             }
             Thread.Sleep(1000);
-            File.WriteAllText(Configs.tempPath, x);
+            File.WriteAllText(Configs.tempPath, config);
         }
 
         public static void ClearAll()

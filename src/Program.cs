@@ -62,7 +62,7 @@ namespace VPN_App
                     OVPNConnection.KillBeforeStarting();
                     Configs.ClearAll();
                     mutex.ReleaseMutex();
-                };
+                }
 
                 // Stop the kill switch on exit if it was active
                 if (VPN_App.Properties.Settings.Default.killswitchActive)
@@ -110,8 +110,7 @@ namespace VPN_App
             bool reset = false;
             try
             {
-                Configuration config =
-                    ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
+                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
             }
             catch (ConfigurationErrorsException cex)
             {
