@@ -266,8 +266,8 @@ namespace VPN_App
 
         /// <summary>
         /// Starting only resets the time when the timer is stopped, so a repeated start keeps the
-        /// elapsed time. elapsed begins at midnight of year one, so its time fields give elapsed time,
-        /// wrapping to 00 after 24 hours.
+        /// elapsed time. The elapsed field begins at midnight of year one, so its time fields give
+        /// the elapsed time, wrapping to 00 after 24 hours.
         /// </summary>
         private void timeStart(bool t)
         {
